@@ -7,6 +7,7 @@ using QuaraRel.Deploy.Core.Options;
 using QuaraRel.Deploy.Core.Repositories;
 using QuaraRel.Deploy.Core.Services;
 
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace QuaraRel.Deploy.Core.DependencyInjection;

@@ -8,7 +8,6 @@ using QuaraRel.Deploy.Domain.Models.Products;
 using Microsoft.Extensions.Logging;
 using NGitLab;
 using NGitLab.Models;
-using Project = NGitLab.Models.Project;
 
 namespace QuaraRel.Deploy.Core.Services;
 
