@@ -8,6 +8,7 @@ using QuaraRel.Deploy.Core.Repositories;
 using QuaraRel.Deploy.Core.Services;
 
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace QuaraRel.Deploy.Core.DependencyInjection;
@@ -73,9 +74,9 @@ public static class ServiceCollectionExtensions
         
         // Typed client: ProductRepository receives an HttpClient whose relative request paths
         // resolve against this base address.
-        services.AddHttpClient<IProductRepository, ProductRepository>(client =>
+        services.AddHttpClient<IProductRepository, ProductRepository>((provider, client) =>
         {
-            client.BaseAddress = new Uri("https://portal.deploy-vendor.example", UriKind.Absolute);
+            client.BaseAddress = new Uri(provider.GetRequiredService<IConfiguration>()["ProductPortal:BaseAddress"] ?? "https://portal.deploy-vendor.example", UriKind.Absolute);
         });
 
         // Singleton, so every consumer shares one token repository instance for the process
