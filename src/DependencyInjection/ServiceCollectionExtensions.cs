@@ -10,6 +10,7 @@ using QuaraRel.Deploy.Core.Services;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace QuaraRel.Deploy.Core.DependencyInjection;
 
@@ -27,6 +28,7 @@ public static class ServiceCollectionExtensions
         // Default sink discards real-time log entries; a later registration of
         // IRealTimeDeployLogSink overrides this one when resolved singly.
         services.AddSingleton<IRealTimeDeployLogSink, NullRealTimeDeployLogSink>();
+        services.AddSingleton<ILoggerProvider, RealTimeDeployLoggerProvider>();
 
         // Configura o DataProtection para persistir chaves em disco
         var dataProtection = services
