@@ -20,7 +20,7 @@ var app = builder.Build();
 var snakeCase = new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 var gitLab = JsonSerializer.Deserialize<GitLabData>(File.ReadAllText(Path.Combine(dataFolder, "gitlab.json")), snakeCase)!;
 var productsPath = Path.Combine(dataFolder, "products.json");
-var imagesPath = Path.Combine(dataFolder, "images.json");
+var images = JsonNode.Parse(File.ReadAllText(Path.Combine(dataFolder, "images.json")))!;
 
 // GitLab: every route needs the token of a known user.
 app.Use(async (context, next) =>
@@ -108,7 +108,7 @@ var containers = new List<Container>();
 app.MapPost("/images/create", (string fromImage, string? tag, HttpRequest request) =>
 {
     var image = fromImage + ":" + (tag ?? "latest");
-    if (JsonNode.Parse(File.ReadAllText(imagesPath))![image] is null)
+    if (images[image] is null)
         return Results.NotFound(new { message = $"pull access denied for {fromImage}: manifest unknown" });
 
     lock (containers)
@@ -126,7 +126,7 @@ app.MapGet("/images/{**name}", (string name) =>
             return Results.NotFound(new { message = "No such image: " + image });
 
         var exposedPorts = new JsonObject();
-        foreach (var port in JsonNode.Parse(File.ReadAllText(imagesPath))![image]!["exposedPorts"]!.AsArray())
+        foreach (var port in images[image]!["exposedPorts"]!.AsArray())
             exposedPorts[(string)port!] = new JsonObject();
 
         return Results.Json(new { Id = image, RepoTags = new[] { image }, Config = new { ExposedPorts = exposedPorts }, RegistryAuth = auth?.DeepClone() });

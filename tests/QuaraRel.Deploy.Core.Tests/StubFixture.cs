@@ -23,6 +23,7 @@ public sealed class StubFixture : IDisposable
     public const string Token = "glpat-deploy-stub-token";
 
     private readonly Process _server;
+    private readonly HttpClient _http = new();
     private readonly string _temp = Directory.CreateTempSubdirectory("deploy-tests-").FullName;
 
     public StubFixture()
@@ -44,12 +45,11 @@ public sealed class StubFixture : IDisposable
             ArgumentList = { serverDll, "--urls", Url, "--Logging:LogLevel:Default=Warning" }
         })!;
 
-        using var http = new HttpClient();
         for (var attempt = 0; ; attempt++)
         {
             try
             {
-                http.GetAsync(Url + "/deploy/api/products").Result.EnsureSuccessStatusCode();
+                _http.GetAsync(Url + "/deploy/api/products").Result.EnsureSuccessStatusCode();
                 break;
             }
             catch (Exception) when (attempt < 150)
@@ -107,21 +107,20 @@ public sealed class StubFixture : IDisposable
 
     public async Task<JsonObject?> ContainerAsync(string name)
     {
-        using var http = new HttpClient();
-        var containers = JsonNode.Parse(await http.GetStringAsync(Url + "/containers/json?all=true"))!.AsArray();
+        var containers = JsonNode.Parse(await _http.GetStringAsync(Url + "/containers/json?all=true"))!.AsArray();
         return containers.SingleOrDefault(c => (string?)c!["Names"]![0] == "/" + name)?.AsObject();
     }
 
     public async Task<JsonNode> ImageAsync(string name)
     {
-        using var http = new HttpClient();
-        return JsonNode.Parse(await http.GetStringAsync($"{Url}/images/{name}/json"))!;
+        return JsonNode.Parse(await _http.GetStringAsync($"{Url}/images/{name}/json"))!;
     }
 
     public void Dispose()
     {
         _server.Kill(entireProcessTree: true);
         _server.Dispose();
+        _http.Dispose();
         Directory.Delete(_temp, recursive: true);
     }
 
