@@ -85,7 +85,7 @@ public sealed class DockerDeployService(
 
         Logger.LogInformation(
             "Running docker deploy for product {ProductName} in container {ContainerName} with image {DockerImage}. Update: {IsUpdate}",
-            context.Deployment.DockerImage,
+            context.ProductKey,
             containerName,
             dockerImage,
             isUpdate);
