@@ -19,7 +19,7 @@ var app = builder.Build();
 
 var snakeCase = new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 var gitLab = JsonSerializer.Deserialize<GitLabData>(File.ReadAllText(Path.Combine(dataFolder, "gitlab.json")), snakeCase)!;
-var productsPath = Path.Combine(dataFolder, "products.json");
+var products = JsonNode.Parse(File.ReadAllText(Path.Combine(dataFolder, "products.json")))!.AsArray();
 var images = JsonNode.Parse(File.ReadAllText(Path.Combine(dataFolder, "images.json")))!;
 
 // GitLab: every route needs the token of a known user.
@@ -93,11 +93,10 @@ api.MapGet("/projects/{id}/jobs/{jobId:long}/artifacts", (string id, long jobId)
 });
 
 // Product portal.
-app.MapGet("/deploy/api/products", () => Results.Text(File.ReadAllText(productsPath), "application/json"));
+app.MapGet("/deploy/api/products", () => Results.Text(products.ToJsonString(), "application/json"));
 
 app.MapGet("/deploy/api/products/{key}", (string key) =>
-    JsonNode.Parse(File.ReadAllText(productsPath))!.AsArray()
-        .FirstOrDefault(p => string.Equals((string?)p!["key"], key, StringComparison.OrdinalIgnoreCase)) is { } product
+    products.FirstOrDefault(p => string.Equals((string?)p!["key"], key, StringComparison.OrdinalIgnoreCase)) is { } product
         ? Results.Text(product.ToJsonString(), "application/json")
         : Results.NotFound());
 
