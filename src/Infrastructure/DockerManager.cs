@@ -50,6 +50,7 @@ public sealed class DockerManager : IDockerManager, IDisposable
         var image = repo + ":" + tag;
 
         _logger.LogInformation("Pulling image {Image}", image);
+        string? pullError = null;
         await _client.Images.CreateImageAsync(
             new ImagesCreateParameters
             {
@@ -57,7 +58,7 @@ public sealed class DockerManager : IDockerManager, IDisposable
                 Tag = tag
             },
             CreateRegistryAuthConfig(repo, registryCredentials) ?? new AuthConfig(),
-            new Progress<JSONMessage>(message =>
+            new SynchronousProgress<JSONMessage>(message =>
             {
                 if (!string.IsNullOrWhiteSpace(message.Status))
                 {
@@ -65,14 +66,20 @@ public sealed class DockerManager : IDockerManager, IDisposable
                     _logger.LogInformation("Docker pull {Image}: {Status} {Progress}", image, message.Status, progress);
                 }
 
-                // Pull errors reported in the stream are only logged here; a failed pull surfaces
-                // later when the image is inspected or the container is created.
+                // A pull error reported in the stream fails the run after the pull, so an older
+                // local image with the same tag is not deployed.
                 if (message.Error is not null)
                 {
                     _logger.LogError("Docker pull error: {Error}", message.Error.Message);
+                    pullError = message.Error.Message;
                 }
             }),
             cancellationToken);
+
+        if (pullError is not null)
+        {
+            throw new InvalidOperationException("Unable to pull image " + image + ": " + pullError);
+        }
 
         // The image must already be pulled here because the port is read by inspecting the local
         // image.
@@ -377,5 +384,14 @@ public sealed class DockerManager : IDockerManager, IDisposable
     public void Dispose()
     {
         _client.Dispose();
+    }
+
+    /// <summary>
+    /// Runs the handler on the thread that reads the pull stream, so every message has been seen
+    /// when the pull returns.
+    /// </summary>
+    private sealed class SynchronousProgress<T>(Action<T> handler) : IProgress<T>
+    {
+        public void Report(T value) => handler(value);
     }
 }

@@ -110,8 +110,14 @@ app.MapPost("/images/create", (string fromImage, string? tag, HttpRequest reques
     if (images[image] is null)
         return Results.NotFound(new { message = $"pull access denied for {fromImage}: manifest unknown" });
 
+    // The registry takes a GitLab user's token; as the engine does once the pull has begun, a refusal
+    // comes inside the 200 stream, and an image pulled before stays.
+    var auth = DecodeRegistryAuth(request.Headers["X-Registry-Auth"].ToString());
+    if (!gitLab.Users.Any(u => u.Token == (string?)auth?["password"]))
+        return Results.Text(JsonSerializer.Serialize(new { errorDetail = new { message = "unauthorized: HTTP Basic: Access denied" }, error = "unauthorized: HTTP Basic: Access denied" }) + "\n", "application/json");
+
     lock (containers)
-        pulledImages[image] = DecodeRegistryAuth(request.Headers["X-Registry-Auth"].ToString());
+        pulledImages[image] = auth;
     return Results.Text(JsonSerializer.Serialize(new { status = "Downloaded newer image for " + image }) + "\n", "application/json");
 });
 

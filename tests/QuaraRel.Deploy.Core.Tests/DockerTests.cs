@@ -66,6 +66,10 @@ public sealed class DockerTests(StubFixture stub)
         Assert.Equal("ContainerName is required for docker deployment.", await Failure("report-api", Request(" ")));
         Assert.Equal("InternalPort is required for docker deployment.", await Failure("report-api", Request("reports", internalPort: 0)));
         Assert.Equal("ExternalPort must be greater than zero when informed.", await Failure("report-api", Request("reports", externalPort: 0)));
+        // A token the registry refuses fails the pull, though the image was pulled before.
+        await deploys.DeployAsync("report-api", Request("reports-refused"));
+        provider.GetRequiredService<ITokenRepository>().SaveToken("glpat-expired", "deployer");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => deploys.DeployAsync("report-api", Request("reports-refused")));
         File.Delete(stub.TokenFile);
         Assert.Equal("Token not configured!", await Failure("report-api", Request("reports-untokened")));
         Assert.Null(await stub.ContainerAsync("reports-untokened"));
