@@ -45,8 +45,21 @@ internal sealed class WindowsServiceManager : IServiceManager
     public ServiceResult Start(string serviceName) =>
         Run(BuildArgs("start", serviceName));
 
-    public ServiceResult Stop(string serviceName) =>
-        Run(BuildArgs("stop", serviceName));
+    /// <summary>
+    /// sc.exe only asks the service to stop, so a successful stop waits, for up to 30 seconds, until
+    /// query no longer reports STOP_PENDING.
+    /// </summary>
+    public ServiceResult Stop(string serviceName)
+    {
+        var result = Run(BuildArgs("stop", serviceName));
+        for (var waited = 0; result.IsSuccess && waited < 30_000 &&
+             Query(serviceName).StdOut.Contains("STOP_PENDING", StringComparison.Ordinal); waited += 250)
+        {
+            Thread.Sleep(250);
+        }
+
+        return result;
+    }
 
     /// <summary>
     /// The stop result is ignored, so a service that is already stopped still gets started.

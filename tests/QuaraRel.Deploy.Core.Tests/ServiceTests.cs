@@ -61,6 +61,11 @@ public sealed class ServiceTests(StubFixture stub)
         await provider.GetRequiredService<ArtifactDeployService>().RestartAsync(new ArtifactOperationRequest { ServiceName = name, DeployId = Guid.NewGuid() });
 
         Assert.Equal("RUNNING", stub.Service(name, "state"));
+
+        // Running now: the start waits until the stop has finished.
+        await provider.GetRequiredService<ArtifactDeployService>().RestartAsync(new ArtifactOperationRequest { ServiceName = name, DeployId = Guid.NewGuid() });
+
+        Assert.Equal("RUNNING", stub.Service(name, "state"));
     }
 
     [Fact]
