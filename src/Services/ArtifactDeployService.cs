@@ -64,10 +64,10 @@ public sealed class ArtifactDeployService(
     /// Uninstall is idempotent: a service that does not exist is logged and treated as success.
     /// </summary>
     protected override Task ExecuteUninstallAsync(
-        ArtifactOperationRequest restartRequest,
+        ArtifactOperationRequest uninstallRequest,
         CancellationToken cancellationToken)
     {
-        var serviceName = GetRequiredServiceName(restartRequest.ServiceName, "uninstall");
+        var serviceName = GetRequiredServiceName(uninstallRequest.ServiceName, "uninstall");
         cancellationToken.ThrowIfCancellationRequested();
 
         if (!serviceManager.Exists(serviceName))
