@@ -90,7 +90,7 @@ public sealed class GitLabArtifactDownloadService(
             if (job is not null)
             {
                 logger.LogInformation(
-                    "Pipeline #{PipelineId} ({ConvertTimeFromUtc:yyyy-MM-dd HH:mm}) found.",
+                    "Pipeline #{PipelineId} ({CreatedAt:yyyy-MM-dd HH:mm}) found.",
                     pipeline.Id,
                     TimeZoneInfo.ConvertTimeFromUtc(pipeline.CreatedAt, PipelineTimeZone));
 
